@@ -1,0 +1,8 @@
+namespace WUTVAnuncios.Installer.CLI.Data.Enums
+{
+    public enum ConfiguracionDispositivoEnum
+    {
+        HORIZONTAL = 1,
+        VERTICAL = 2
+    }
+}
