@@ -36,8 +36,9 @@ T ConDatos<T>(Func<Datos, T> accion)
     }
 }
 
-Dispositivo? PorMac(Datos datos, string mac) =>
-    datos.Dispositivos.FirstOrDefault(d => string.Equals(d.MacAddress, mac, StringComparison.OrdinalIgnoreCase));
+bool MismaMac(string? una, string otra) => string.Equals(una, otra, StringComparison.OrdinalIgnoreCase);
+
+Dispositivo? PorMac(Datos datos, string mac) => datos.Dispositivos.FirstOrDefault(d => MismaMac(d.MacAddress, mac));
 
 app.MapPost("/api/Dispositivo/ValidarMacAddress", ([FromBody] string mac) => ConDatos(datos =>
 {
@@ -45,7 +46,7 @@ app.MapPost("/api/Dispositivo/ValidarMacAddress", ([FromBody] string mac) => Con
     if (dispositivo != null)
         return Results.Ok(dispositivo);
 
-    datos.Desconocidos.RemoveAll(d => string.Equals(d.MacAddress, mac, StringComparison.OrdinalIgnoreCase));
+    datos.Desconocidos.RemoveAll(d => MismaMac(d.MacAddress, mac));
     datos.Desconocidos.Add(new Desconocido { MacAddress = mac, Fecha = DateTime.Now });
     return Results.NoContent();
 }));

@@ -103,8 +103,9 @@ namespace WUTVAnuncios.Installer.CLI.Tests
 
             servicio.EjecutarTVANUNCIOSAPP("Nuevo");
             servicio.EjecutarTVANUNCIOSAPP("NUEVO");
-            Assert.Equal("Nuevo", (string?)LeerSettings(settings)["NOMBRE_DISPOSITIVO"]);
-            Assert.Equal(5, (int)LeerSettings(settings)["VOLUMEN"]!);
+            var actualizado = LeerSettings(settings);
+            Assert.Equal("Nuevo", (string?)actualizado["NOMBRE_DISPOSITIVO"]);
+            Assert.Equal(5, (int)actualizado["VOLUMEN"]!);
 
             Assert.Contains("[WRN] [X] No se encontró la aplicación 'WUTVAnuncios.exe'", box.Text);
         }
