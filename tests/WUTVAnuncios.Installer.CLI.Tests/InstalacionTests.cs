@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
@@ -48,7 +49,7 @@ namespace WUTVAnuncios.Installer.CLI.Tests
         }
 
         [Fact]
-        public async Task YaInstaladoNoDescargaYSiFallanTodosLosIntentosNoExtraeNada()
+        public async Task YaInstaladoNoDescargaYSiFallanTodosLosIntentosNoExtraeNadaYCierra()
         {
             var instalado = new Dispositivo { Nombre = Nombre, Instalar = false };
             var api = new ApiFalsa(_ => new HttpResponseMessage(HttpStatusCode.OK));
@@ -60,9 +61,11 @@ namespace WUTVAnuncios.Installer.CLI.Tests
             var settings = Settings(reintentos: 2);
             var dispositivo = new Dispositivo { Nombre = Nombre, Instalar = true };
             var caida = new ApiFalsa(_ => throw new HttpRequestException("API caída"));
-            await Assert.ThrowsAsync<HttpRequestException>(() =>
-                Servicio(settings, caida).DescargarInstalarCertificadoExeAsync(dispositivo.CodigoTecnico, dispositivo, null));
+            var box = new RichTextBox { WordWrap = false };
+            SynchronizationContext.SetSynchronizationContext(null); // la cuenta atrás no tiene bucle de mensajes
+            await Servicio(settings, caida).DescargarInstalarCertificadoExeAsync(dispositivo.CodigoTecnico, dispositivo, box);
             Assert.Equal(2, caida.Peticiones.Count);
+            Assert.EndsWith("Cerrando ahora.", box.Text);
             Assert.False(Directory.Exists(settings.OutDir.Path));
         }
 

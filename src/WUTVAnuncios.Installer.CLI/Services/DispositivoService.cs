@@ -529,7 +529,7 @@ namespace WUTVAnuncios.Installer.CLI.Services
                         }
                     }
                 }
-                catch (Exception ex) when (retryCount < maxRetries)
+                catch (Exception ex)
                 {
                     Log.Warning(ex, $"Excepción en intento {retryCount}/{maxRetries}");
                     if (retryCount < maxRetries)
