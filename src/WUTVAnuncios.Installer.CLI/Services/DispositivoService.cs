@@ -444,25 +444,23 @@ namespace WUTVAnuncios.Installer.CLI.Services
         
         private static void ExtraerArchivos(string path, string? target, string compresion)
         {
-            var certZip = Path.Combine(path, $"{target}.{compresion}");
-            var certOut = Path.Combine(path, target ?? "");
+            var archivo = Path.Combine(path, $"{target}.{compresion}");
+            var destino = Path.Combine(path, target ?? "");
             
-            if (!Directory.Exists(certOut))
-                Directory.CreateDirectory(certOut);
+            if (!Directory.Exists(destino))
+                Directory.CreateDirectory(destino);
 
-            if (File.Exists(certZip))
+            if (File.Exists(archivo))
             {
                 if (compresion == "zip")
                 {
-                    ZipFile.ExtractToDirectory(certZip, certOut);
+                    ZipFile.ExtractToDirectory(archivo, destino);
                 }
                 else
                 {
-                    var new7Zip = Path.Combine(path, $"{target}.{compresion}");
-                    
-                    using (var arch = SevenZipArchive.Open(new7Zip))
+                    using (var arch = SevenZipArchive.Open(archivo))
                     {
-                        arch.WriteToDirectory(certOut, new ExtractionOptions
+                        arch.WriteToDirectory(destino, new ExtractionOptions
                         {
                             ExtractFullPath = true, 
                             Overwrite = true
@@ -471,7 +469,7 @@ namespace WUTVAnuncios.Installer.CLI.Services
 
                 }
 
-                File.Delete(certZip);
+                File.Delete(archivo);
             }
         }
 
