@@ -380,7 +380,7 @@ namespace WUTVAnuncios.Installer.CLI.Services
                     var process = new Process();
                         
                     process.StartInfo.FileName = urlApp;
-                    process.StartInfo.WorkingDirectory =  Path.Combine(_settings.OutDir.Path);
+                    process.StartInfo.WorkingDirectory =  _settings.OutDir.Path;
                         
                     process.Start();
                 }
